@@ -71,14 +71,14 @@ public static class ExampleScene
     }
 
     /// A sail that checks its wind shadow, and another sail standing in its wind.
-    public static SailShadowCol SailShadow(Vector3 at, Vector3 otherSailAt)
+    public static (SailShadowCol Sail, Transform OtherSail) SailShadow(Vector3 at, Vector3 otherSailAt)
     {
         var otherSail = new GameObject("other sail");
         otherSail.transform.position = otherSailAt;
         otherSail.AddComponent<Collider>();
         var sail = new GameObject("sail");
         sail.transform.position = at;
-        return sail.AddComponent<SailShadowCol>();
+        return (sail.AddComponent<SailShadowCol>(), otherSail.transform);
     }
 
     /// A boat, and its walk collider far below, where the physics twins of its items lie.

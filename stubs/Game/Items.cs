@@ -62,6 +62,8 @@ public class ShipItem : GoPointerButton
         itemRigidbodyC.transform.position = transform.position;
     }
 
+    private void OnDestroy() => Destroy(itemRigidbodyC.gameObject);
+
     /// The item's colliders are solid unless it is held; a held item on a boat carries its twin along.
     protected override void Update()
     {
