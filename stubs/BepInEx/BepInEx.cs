@@ -17,12 +17,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     /// A plugin: its log is named after the plugin's name, its settings after its GUID.
@@ -73,7 +71,7 @@ namespace BepInEx.Configuration
             var definition = new ConfigDefinition(section, key);
             foreach (var pair in entries)
                 if (pair.Key.Equals(definition)) return (ConfigEntry<T>)pair.Value;
-            var entry = new ConfigEntry<T>(definition, defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(definition, defaultValue);
             entries.Add(new KeyValuePair<ConfigDefinition, ConfigEntryBase>(definition, entry));
             return entry;
         }
@@ -98,23 +96,19 @@ namespace BepInEx.Configuration
         public override int GetHashCode() => (Section + "\n" + Key).GetHashCode();
     }
 
+    /// The text shown beside a setting; the stand-in shows none.
     public sealed class ConfigDescription
     {
-        public ConfigDescription(string description) => Description = description;
-
-        public string Description { get; }
+        public ConfigDescription(string description)
+        {
+        }
     }
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigDefinition definition, ConfigDescription? description)
-        {
-            Definition = definition;
-            Description = description;
-        }
+        protected ConfigEntryBase(ConfigDefinition definition) => Definition = definition;
 
         public ConfigDefinition Definition { get; }
-        public ConfigDescription? Description { get; }
         public abstract object? BoxedValue { get; }
     }
 
@@ -122,8 +116,7 @@ namespace BepInEx.Configuration
     {
         private T value;
 
-        internal ConfigEntry(ConfigDefinition definition, T defaultValue, ConfigDescription? description)
-            : base(definition, description) => value = defaultValue;
+        internal ConfigEntry(ConfigDefinition definition, T defaultValue) : base(definition) => value = defaultValue;
 
         /// Raised after Value has changed.
         public event EventHandler? SettingChanged;
