@@ -23,8 +23,9 @@ public class SettingChangeTests
 
         OutlineEffect effect = OutlineEffect.Instance!;
         Host.Frames(2);
-        effect.drawn.Add(effect.gameObject.AddComponent<Outline>());
-        effect.drawn[0].enabled = false;
+        var stale = effect.gameObject.AddComponent<Outline>();
+        stale.enabled = false;
+        effect.drawn.Add(stale);
         ModConfig.OutlineCamerasOnDemand.Value = false;
         ModConfig.OutlineCamerasOnDemand.Value = true;
         Host.Frames();

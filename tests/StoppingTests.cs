@@ -9,7 +9,7 @@ using Xunit;
 public class StoppingTests
 {
     /// <summary>Makes the tweak's method throw for a frame, then checks it stays stopped for later frames.</summary>
-    private static string Fail(Type tweak, string method, string name, Action frame)
+    private static void Fail(Type tweak, string method, string name, Action frame)
     {
         string log = Host.LogOf(() =>
         {
@@ -19,7 +19,6 @@ public class StoppingTests
         });
         Assert.Equal(2, log.Split($"\"{name}\" ran into an error").Length);
         Assert.True(TweakGuard.IsStopped(name));
-        return log;
     }
 
     [Fact]
