@@ -80,7 +80,7 @@ namespace UnityEngine
 
         public static void SyncTransforms()
         {
-            foreach (Collider collider in GameObject.all.SelectMany(gameObject => gameObject.components.OfType<Collider>()))
+            foreach (Collider collider in Colliders())
             {
                 collider.syncedPosition = collider.transform.position;
                 collider.syncedRadius = collider.transform.lossyScale.x * 0.5f;
@@ -92,10 +92,9 @@ namespace UnityEngine
         {
             if (autoSyncTransforms) SyncTransforms();
             Vector3 unit = direction.normalized;
-            foreach (Collider collider in GameObject.all.Where(gameObject => gameObject.activeInHierarchy)
-                         .SelectMany(gameObject => gameObject.components.OfType<Collider>()))
+            foreach (Collider collider in Colliders())
             {
-                if (!collider.enabled || collider.isTrigger) continue;
+                if (!collider.enabled || collider.isTrigger || !collider.gameObject.activeInHierarchy) continue;
                 Vector3 toCentre = collider.syncedPosition - origin;
                 float along = Vector3.Dot(toCentre, unit);
                 float radius = collider.syncedRadius;
@@ -105,6 +104,9 @@ namespace UnityEngine
             }
             return false;
         }
+
+        private static IEnumerable<Collider> Colliders() =>
+            GameObject.all.SelectMany(gameObject => gameObject.components.OfType<Collider>());
     }
 
     /// The engine's frame loop, one call a frame.
