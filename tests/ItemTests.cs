@@ -71,6 +71,13 @@ public class RedundantItemUpdateTests
         Host.Frames();
         Assert.True((item.transform.position - placed).magnitude < 1e-5f);
 
+        // The boat turns 0.05 degrees in a step, 17 mm at its 20 m reach: moving, so the game places the item.
+        Vector3 onBoat = boat.Body.transform.InverseTransformPoint(placed);
+        boat.Body.transform.rotation *= Quaternion.Euler(0f, 0.05f, 0f);
+        item.transform.position += new Vector3(0.0005f, 0f, 0f);
+        Host.Frames();
+        Assert.True((item.transform.position - boat.Body.transform.TransformPoint(onBoat)).magnitude < 1e-5f);
+
         item.transform.position = placed + new Vector3(0.0005f, 0f, 0f);
         Host.With(ModConfig.SkipRedundantItemUpdates, false, () => Host.Frames());
         Assert.True((item.transform.position - placed).magnitude < 1e-5f);

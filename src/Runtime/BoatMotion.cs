@@ -116,7 +116,11 @@ internal static class BoatMotion
         {
             float metresMoved = Vector3.Distance(newPosition, position);
 
-            float degreesTurned = Quaternion.Angle(newRotation, rotation);
+            // Quaternion.Angle reads any turn under about 0.16 degrees as 0, so the angle is taken
+            // from the turn between the two: its half-angle's tangent is |xyz| / |w|.
+            Quaternion turn = Quaternion.Inverse(rotation) * newRotation;
+            float degreesTurned = 2f * Mathf.Atan2(new Vector3(turn.x, turn.y, turn.z).magnitude,
+                Mathf.Abs(turn.w)) * Mathf.Rad2Deg;
 
             // Arc length is the angle in radians times the radius: 1 degree at 20 m is about 0.349
             // m.

@@ -91,13 +91,6 @@ namespace UnityEngine
 
         public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
 
-        /// The angle in degrees between two rotations.
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float dot = Math.Min(Math.Abs(Dot(a, b)), 1f);
-            return dot > 0.999999f ? 0f : (float)Math.Acos(dot) * 2f * Mathf.Rad2Deg;
-        }
-
         public static Quaternion AngleAxis(float degrees, Vector3 axis)
         {
             float half = degrees * Mathf.Deg2Rad * 0.5f;
@@ -151,6 +144,7 @@ namespace UnityEngine
 
         public static float Sin(float radians) => (float)Math.Sin(radians);
         public static float Cos(float radians) => (float)Math.Cos(radians);
+        public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Abs(float value) => Math.Abs(value);
         public static float Max(float a, float b) => Math.Max(a, b);
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
