@@ -12,10 +12,8 @@ namespace PerformanceTweaks.Patches
     [HarmonyPatch(typeof(OutlineEffect), nameof(OutlineEffect.OnPreRender))]
     static class OutlineEffectPatch
     {
-        static readonly HarmonyLib.AccessTools.FieldRef<
-            LinkedSet<Outline>, LinkedList<Outline>> OutlineList =
-            HarmonyLib.AccessTools.FieldRefAccess<
-                LinkedSet<Outline>, LinkedList<Outline>>("list");
+        static readonly AccessTools.FieldRef<LinkedSet<Outline>, LinkedList<Outline>> OutlineList =
+            AccessTools.FieldRefAccess<LinkedSet<Outline>, LinkedList<Outline>>("list");
         /// <summary>
         /// These are effects whose buffer was cleared while they had no outlines. An entry is
         /// removed as soon as an outline appears, so the next empty period clears once again.

@@ -1,6 +1,7 @@
 using cakeslice;
 using HarmonyLib;
 using PerformanceTweaks.Configuration;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace PerformanceTweaks.Runtime
@@ -50,8 +51,7 @@ namespace PerformanceTweaks.Runtime
             /// Only behaviours that were enabled get recorded. Thaw therefore re-enables just what
             /// Freeze switched off and leaves behaviours the game disabled alone.
             /// </summary>
-            readonly System.Collections.Generic.List<Behaviour> switchedOff =
-                new System.Collections.Generic.List<Behaviour>();
+            readonly List<Behaviour> switchedOff = new List<Behaviour>();
 
             public FreezableItem(ShipItem item)
             {
@@ -128,12 +128,9 @@ namespace PerformanceTweaks.Runtime
         /// </summary>
         const int NotIdle = -1;
 
-        static readonly System.Collections.Generic.List<FreezableItem>
-            items = new System.Collections.Generic.List<FreezableItem>();
-        static readonly System.Collections.Generic.Dictionary<ShipItem,
-                                                               FreezableItem>
-            itemsByShipItem = new System.Collections.Generic.Dictionary<ShipItem,
-                                                                        FreezableItem>();
+        static readonly List<FreezableItem> items = new List<FreezableItem>();
+        static readonly Dictionary<ShipItem, FreezableItem> itemsByShipItem =
+            new Dictionary<ShipItem, FreezableItem>();
         /// <summary>
         /// This lets Update return at once when the feature is off and nothing is frozen. The first
         /// pass after switching off still thaws every frozen item.

@@ -1,4 +1,5 @@
 using PerformanceTweaks.Configuration;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace PerformanceTweaks.Runtime
@@ -58,12 +59,9 @@ namespace PerformanceTweaks.Runtime
         const float PositionTolerance = 0.0001f;
         const int PruneEveryChecks = 4096;
 
-        static readonly System.Collections.Generic.Dictionary<CrateInventory,
-                                                             CratePose>
-            lastPoseByCrate = new System.Collections.Generic.Dictionary<CrateInventory,
-                                                                        CratePose>();
-        static readonly System.Collections.Generic.List<CrateInventory>
-            destroyedCrates = new System.Collections.Generic.List<CrateInventory>();
+        static readonly Dictionary<CrateInventory, CratePose> lastPoseByCrate =
+            new Dictionary<CrateInventory, CratePose>();
+        static readonly List<CrateInventory> destroyedCrates = new List<CrateInventory>();
         static int checksSincePrune;
 
         public static bool CanSkip(CrateInventory crate)
